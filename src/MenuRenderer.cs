@@ -97,6 +97,7 @@ namespace DsiTray {
     /// it the state line that SetState changes.
     /// </summary>
     internal class HeaderItem : ToolStripItem {
+        private const string Caption = "DS-integration";
         private const int Pad = 10;
         private const int MinWidth = 300;
         private readonly Theme theme;
@@ -126,7 +127,7 @@ namespace DsiTray {
 
         public override Size GetPreferredSize(Size constrainingSize) {
             using (Font bold = new Font(Font, FontStyle.Bold)) {
-                Size name = TextRenderer.MeasureText("DS-integration", bold);
+                Size name = TextRenderer.MeasureText(Caption, bold);
                 Size ver = TextRenderer.MeasureText(Version(), Font);
                 Size line = TextRenderer.MeasureText(state, Font);
                 int width = Math.Max(name.Width + ver.Width, line.Width) + 2 * Pad;
@@ -138,8 +139,8 @@ namespace DsiTray {
             Graphics g = e.Graphics;
             using (SolidBrush bg = new SolidBrush(theme.Bg)) g.FillRectangle(bg, 0, 0, Width, Height);
             using (Font bold = new Font(Font, FontStyle.Bold)) {
-                Size name = TextRenderer.MeasureText("DS-integration", bold);
-                TextRenderer.DrawText(g, "DS-integration", bold, new Rectangle(Pad, Pad / 2, name.Width + Pad, name.Height + 4), theme.Text, TextFormatFlags.Left);
+                Size name = TextRenderer.MeasureText(Caption, bold);
+                TextRenderer.DrawText(g, Caption, bold, new Rectangle(Pad, Pad / 2, name.Width + Pad, name.Height + 4), theme.Text, TextFormatFlags.Left);
                 TextRenderer.DrawText(g, Version(), Font, new Rectangle(Pad + name.Width, Pad / 2, Width, name.Height + 4), theme.Muted, TextFormatFlags.Left);
                 Rectangle line = new Rectangle(Pad, Pad / 2 + name.Height + 2, Width - 2 * Pad, Height - name.Height - Pad);
                 TextRenderer.DrawText(g, state, Font, line, stateColor, TextFormatFlags.Left | TextFormatFlags.Top | TextFormatFlags.SingleLine | TextFormatFlags.EndEllipsis);

@@ -85,23 +85,23 @@ namespace System.ServiceProcess
 
         string[] Fields()
         {
-            foreach (string line in Lines())
-            {
-                string[] f = Split(line);
-                if (Mine(f)) return f;
-            }
+            string[] lines = Lines();
+            return Split(lines[Find(lines)]);
+        }
+
+        int Find(string[] lines)
+        {
+            for (int i = 0; i < lines.Length; i++)
+                if (Mine(Split(lines[i]))) return i;
             throw new InvalidOperationException("Service " + ServiceName + " was not found.");
         }
 
         void Write(ServiceControllerStatus status)
         {
-            Fields();
             string[] lines = Lines();
-            for (int i = 0; i < lines.Length; i++)
-            {
-                string[] f = Split(lines[i]);
-                if (Mine(f)) lines[i] = f[0] + " " + status + " " + f[2];
-            }
+            int at = Find(lines);
+            string[] f = Split(lines[at]);
+            lines[at] = f[0] + " " + status + " " + f[2];
             File.WriteAllLines(Path(), lines);
         }
     }

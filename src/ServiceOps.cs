@@ -48,12 +48,12 @@ namespace DsiTray
                         // start, while a single target is started whatever its start mode.
                         foreach (var s in Services.Find())
                             if (s.StartMode == ServiceStartMode.Automatic) order.Add(s.Name);
-                        int fb = order.FindIndex(n => n.StartsWith("postgresql", StringComparison.OrdinalIgnoreCase));
+                        int dbIndex = order.FindIndex(n => n.StartsWith("postgresql", StringComparison.OrdinalIgnoreCase));
                         // Example: [DSI_app, DSI_handler, DSI_timetracker, postgresql…] becomes
                         // [postgresql…, DSI_app, DSI_handler, DSI_timetracker], then DSI_handler
                         // moves to index 1.
-                        if (fb > 0) { string f = order[fb]; order.RemoveAt(fb); order.Insert(0, f); }
-                        MoveTo(order, "DSI_handler", fb < 0 ? 0 : 1);   // сразу после базы данных
+                        if (dbIndex > 0) { string dbName = order[dbIndex]; order.RemoveAt(dbIndex); order.Insert(0, dbName); }
+                        MoveTo(order, "DSI_handler", dbIndex < 0 ? 0 : 1);   // сразу после базы данных
                         foreach (string n in order)
                         {
                             Start(n);

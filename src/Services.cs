@@ -53,13 +53,13 @@ namespace DsiTray
         public static List<Svc> Find()
         {
             var all = new Dictionary<string, ServiceController>(StringComparer.OrdinalIgnoreCase);
-            ServiceController firebird = null;
+            ServiceController database = null;
             foreach (ServiceController s in ServiceController.GetServices())
             {
                 all[s.ServiceName] = s;
                 // The first service in enumeration order whose name starts with "postgresql"
                 // stands for the database row.
-                if (firebird == null && s.ServiceName.StartsWith("postgresql", StringComparison.OrdinalIgnoreCase)) firebird = s;
+                if (database == null && s.ServiceName.StartsWith("postgresql", StringComparison.OrdinalIgnoreCase)) database = s;
             }
 
             var list = new List<Svc>();
@@ -69,7 +69,7 @@ namespace DsiTray
                 string name = Known[i, 0];
                 ServiceController sc;
                 if (name == "postgresql")
-                    sc = firebird;                  // имя по умолчанию зависит от версии — берём найденное
+                    sc = database;                  // имя по умолчанию зависит от версии — берём найденное
                 else if (!all.TryGetValue(name, out sc)) continue;
                 if (sc == null) continue;
                 if (unlicensed.Contains(sc.ServiceName)) continue;

@@ -22,7 +22,7 @@ namespace DsiTray
             if (args.Length >= 2 && args[0] == "--fake-svc")   // тестовый имитатор службы
             {
                 // A non-numeric seconds value throws here.
-                System.Threading.Thread.Sleep(int.Parse(args[1]) * 1000);
+                Thread.Sleep(int.Parse(args[1]) * 1000);
                 return 0;
             }
             if (args.Length >= 2 && args[0] == "--selftest") return SelfTest(args[1]);

@@ -242,8 +242,7 @@ namespace DsiTray {
             menu.Items.Add(open);
             menu.Items.Add(new ToolStripSeparator());
 
-            foreach (Svc svc in services) {
-                Svc s = svc;
+            foreach (Svc s in services) {
                 Row r = new Row();
                 r.Item = new ToolStripMenuItem(s.Title);
                 Style(r.Item.DropDown);
